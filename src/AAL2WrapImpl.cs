@@ -166,7 +166,7 @@ namespace Zenmerex
 			ASCIIEncoding encoding = new ASCIIEncoding();
 			str = encoding.GetString(input);
 			int nullPos;
-			if ( (nullPos = str.IndexOf("\0")) != -1 ) 
+			if ( (nullPos = str.IndexOf('\0')) != -1 ) 
 			{
 				str = str.Substring(0, nullPos);
 			}

@@ -1,0 +1,336 @@
+/*
+ * A stand-in for the vendor's native aal2sdk library, which can't be had here.
+ * It has its own simple token model, not the vendor's algorithms or file format:
+ * a blob (DpData) is one application of one token, a fixed record written in hex;
+ * responses are six digits from a keyed FNV-1a hash of the token's secret, the
+ * challenge and the 32-second time step. It exports only the functions that
+ * src/ calls, with the C types of its [DllImport] lines.
+ */
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <time.h>
+#include <unistd.h>
+
+#define BLOB_LEN 248
+#define STEP 32
+#define FNV0 2166136261u
+#define SLOTS 8
+#define APPLS 8
+#define TEXT(s) ((s) ? (s) : "")
+
+enum
+{
+	OK = 0, E_VERIFY = 1, E_SYNC = 2, E_END = 100,
+	E_ARG = -1, E_BLOB = -2, E_PROP = -3, E_VALUE = -4, E_FORMAT = -5,
+	E_COUNT = -6, E_LENGTH = -7, E_TOKEN = -8,
+	E_FILE = -201, E_KEY = -202, E_HANDLE = -203, E_APPL = -204,
+	E_SMALL = -205, E_SLOTS = -206
+};
+
+static const struct { int code; const char *text; } messages[] =
+{
+	{ OK, "Success" },
+	{ E_VERIFY, "Response refused" },
+	{ E_SYNC, "No time step matches both responses within the sync window" },
+	{ E_END, "No more tokens in the DPX file" },
+	{ E_ARG, "Missing or invalid argument" },
+	{ E_BLOB, "Invalid token blob" },
+	{ E_PROP, "Unknown or read-only token property" },
+	{ E_VALUE, "Invalid value" },
+	{ E_FORMAT, "Unsupported activation format" },
+	{ E_COUNT, "Wrong number of answers" },
+	{ E_LENGTH, "Wrong encrypted QA blob length" },
+	{ E_TOKEN, "Blobs of different tokens" },
+	{ E_FILE, "Cannot open DPX file" },
+	{ E_KEY, "Wrong DPX transport key" },
+	{ E_HANDLE, "Invalid or closed DPX handle" },
+	{ E_APPL, "Unknown application" },
+	{ E_SMALL, "Output buffer too small" },
+	{ E_SLOTS, "Too many open DPX files" },
+	{ 141, "Field count out of range (0 to 8)" },
+	{ -102, "Signed data field longer than 16 characters" },
+};
+
+typedef struct
+{
+	int ParmCount, ITimeWindow, STimeWindow, DiagLevel, GMTAdjust, CheckChallenge,
+		IThreshold, SThreshold, ChkInactDays, DeriveVector, SyncWindow;
+} KernelParms;
+
+typedef struct
+{
+	int UdsContextHandle, DpxInitKeyHandle;
+} DpxHandle;
+
+/* One application of one token; the blob is raw[] written in hex. Texts are NUL-padded. */
+typedef union
+{
+	struct
+	{
+		char serial[10], appl[12], model[5], mode[2], pin[8];
+		unsigned char secret[16];
+		int32_t use, errors, shift;
+		uint32_t last;
+		int16_t props[14];
+	} t;
+	unsigned char raw[BLOB_LEN / 2];
+} Token;
+
+/* the settable properties, in the order of Token.props, and their values at import */
+static const int settable[14] = { 6, 7, 8, 9, 10, 11, 12, 13, 15, 19, 21, 32, 64, 128 };
+static const int16_t defaults[14] = { 1, 1, 0, 0, 4, 4, 0, 0, 0, 6, 1, 0, 0, 0 };
+
+static struct Dpx
+{
+	FILE *file;
+	char vector[113];
+	int appls;
+	char name[APPLS][13], mode[APPLS][3];
+} dpx[SLOTS + 1];
+
+static uint32_t fnv(uint32_t h, const void *p, size_t n)
+{
+	const unsigned char *s = p;
+	while (n--)
+		h = (h ^ *s++) * 16777619u;
+	return h;
+}
+
+static uint32_t fnvs(uint32_t h, const char *s)
+{
+	return fnv(h, TEXT(s), strlen(TEXT(s)));
+}
+
+/* n bytes of keyed hash over three texts */
+static void digest(unsigned char *out, int n, const char *a, const char *b, const char *c)
+{
+	uint32_t h = fnvs(fnvs(fnvs(FNV0, a), b), c);
+	for (int i = 0; i < n; i++)
+		out[i] = (unsigned char)(fnv(h, &i, sizeof i) >> 8);
+}
+
+static int hexval(char c)
+{
+	const char *p = strchr("0123456789ABCDEF", c);
+	return c && p ? (int)(p - "0123456789ABCDEF") : -1;
+}
+
+static void hex(const unsigned char *b, int n, char *out)
+{
+	for (int i = 0; i < n; i++)
+		sprintf(out + 2 * i, "%02X", b[i]);
+}
+
+static int rnd(int n)
+{
+	static int seeded;
+	if (!seeded)
+	{
+		srand((unsigned)time(NULL) ^ (unsigned)getpid());
+		seeded = 1;
+	}
+	return rand() % n;
+}
+
+static int load(const char *dp, Token *t)
+{
+	if (!dp)
+		return E_BLOB;
+	for (int i = 0; i < BLOB_LEN / 2; i++)
+	{
+		int hi = hexval(dp[2 * i]), lo = hi < 0 ? -1 : hexval(dp[2 * i + 1]);
+		if (lo < 0)
+			return E_BLOB;
+		t->raw[i] = (unsigned char)(hi * 16 + lo);
+	}
+	return OK;
+}
+
+/* writes the 248 characters of the blob, and no NUL */
+static void store(const Token *t, char *dp)
+{
+	char buf[BLOB_LEN + 1];
+	hex(t->raw, BLOB_LEN / 2, buf);
+	memcpy(dp, buf, BLOB_LEN);
+}
+
+static void message(int code, char *msg)
+{
+	for (size_t i = 0; i < sizeof messages / sizeof *messages; i++)
+		if (messages[i].code == code)
+		{
+			strcpy(msg, messages[i].text);
+			return;
+		}
+	sprintf(msg, "Unknown return code %d", code);
+}
+
+void AAL2GetErrorMsg(int code, char *msg)
+{
+	message(code, msg);
+}
+
+void AAL2DPXGetErrorMsg(int code, char *msg)
+{
+	message(code, msg);
+}
+
+/* DPX import */
+
+static struct Dpx *slot(const DpxHandle *h)
+{
+	int s = h->UdsContextHandle;
+	return s >= 1 && s <= SLOTS && dpx[s].file ? &dpx[s] : NULL;
+}
+
+int AAL2DPXInitEx(DpxHandle *h, const char *file, const char *key, const char *oper, const char *admin,
+	int *appls, char *names, int *count)
+{
+	char line[256], word[64];
+	int s = 1, keyok = 0;
+	struct Dpx *d;
+	FILE *f;
+
+	while (s <= SLOTS && dpx[s].file)
+		s++;
+	if (s > SLOTS)
+		return E_SLOTS;
+	if (!file || !(f = fopen(file, "r")))
+		return E_FILE;
+	d = &dpx[s];
+	memset(d, 0, sizeof *d);
+	*count = 0;
+	while (fgets(line, sizeof line, f))
+	{
+		line[strcspn(line, "\r\n")] = 0;
+		if (sscanf(line, "DPX %63s", word) == 1)
+			keyok = key && !strcmp(word, key);
+		else if (!strncmp(line, "VECTOR ", 7))
+			snprintf(d->vector, sizeof d->vector, "%s", line + 7);
+		else if (d->appls < APPLS && sscanf(line, "APPL %12s %2s", d->name[d->appls], d->mode[d->appls]) == 2)
+			d->appls++;
+		else if (!strncmp(line, "TOKEN ", 6))
+			(*count)++;
+	}
+	if (!keyok)
+	{
+		fclose(f);
+		return E_KEY;
+	}
+	rewind(f);
+	d->file = f;
+	*appls = d->appls;
+	names[0] = 0;
+	for (int a = 0; a < d->appls; a++)
+		sprintf(names + 12 * a, "%-12s", d->name[a]);
+	h->UdsContextHandle = s;
+	return OK;
+}
+
+int AAL2DPXInit(DpxHandle *h, const char *file, const char *key, int *appls, char *names, int *count)
+{
+	return AAL2DPXInitEx(h, file, key, NULL, NULL, appls, names, count);
+}
+
+int AAL2DPXGetStaticVector(DpxHandle *h, KernelParms *kp, char *vector, int *len)
+{
+	struct Dpx *d = slot(h);
+	if (!d)
+		return E_HANDLE;
+	if (*len <= (int)strlen(d->vector))
+		return E_SMALL;
+	strcpy(vector, d->vector);
+	*len = (int)strlen(d->vector);
+	return OK;
+}
+
+/* reads the next TOKEN line of the file */
+static int next_token(struct Dpx *d, char *serial, char *model, char *secret)
+{
+	char line[256];
+	while (fgets(line, sizeof line, d->file))
+		if (sscanf(line, "TOKEN %10s %5s %32s", serial, model, secret) == 3)
+			return OK;
+	return E_END;
+}
+
+/* the serial number out (10 digits and the name padded to 12) and the blob of application a */
+static void put_token(struct Dpx *d, int a, const char *serial, const char *model, const char *secret,
+	char *sn, char *dp)
+{
+	Token t;
+	memset(&t, 0, sizeof t);
+	memcpy(t.t.serial, serial, 10);
+	strncpy(t.t.appl, d->name[a], sizeof t.t.appl);
+	strncpy(t.t.model, model, sizeof t.t.model);
+	memcpy(t.t.mode, d->mode[a], 2);
+	digest(t.t.secret, sizeof t.t.secret, secret, d->name[a], "");
+	memcpy(t.t.props, defaults, sizeof defaults);
+	sprintf(sn, "%.10s%-12s", serial, d->name[a]);
+	store(&t, dp);
+}
+
+static int find_appl(const struct Dpx *d, const char *name)
+{
+	size_t n = strlen(TEXT(name));
+	while (n && name[n - 1] == ' ')
+		n--;
+	for (int a = 0; a < d->appls; a++)
+		if (n && strlen(d->name[a]) == n && !strncmp(d->name[a], name, n))
+			return a;
+	return -1;
+}
+
+int AAL2DPXGetToken(DpxHandle *h, KernelParms *kp, const char *appl, char *sn, char *type, char *mode, char *dp)
+{
+	char serial[11], model[6], secret[33];
+	struct Dpx *d = slot(h);
+	int a, rc;
+
+	if (!d)
+		return E_HANDLE;
+	if ((a = find_appl(d, appl)) < 0)
+		return E_APPL;
+	if ((rc = next_token(d, serial, model, secret)))
+		return rc;
+	put_token(d, a, serial, model, secret, sn, dp);
+	dp[BLOB_LEN] = 0;
+	strcpy(type, model);
+	strcpy(mode, d->mode[a]);
+	return OK;
+}
+
+/* one row for each application: serial (23), mode (2, no NUL), blob (248, no NUL) */
+int AAL2DPXGetTokenBlobs(DpxHandle *h, KernelParms *kp, int *rows, char *sn, char *type, char *mode, char *dp)
+{
+	char serial[11], model[6], secret[33];
+	struct Dpx *d = slot(h);
+	int rc;
+
+	if (!d)
+		return E_HANDLE;
+	if (*rows < d->appls)
+		return E_SMALL;
+	if ((rc = next_token(d, serial, model, secret)))
+		return rc;
+	for (int a = 0; a < d->appls; a++)
+	{
+		put_token(d, a, serial, model, secret, sn + 23 * a, dp + BLOB_LEN * a);
+		memcpy(mode + 2 * a, d->mode[a], 2);
+	}
+	strcpy(type, model);
+	*rows = d->appls;
+	return OK;
+}
+
+int AAL2DPXClose(DpxHandle *h)
+{
+	struct Dpx *d = slot(h);
+	if (!d)
+		return E_HANDLE;
+	fclose(d->file);
+	d->file = NULL;
+	return OK;
+}
