@@ -11,4 +11,4 @@ test: $(STUB)
 	dotnet test tests
 
 example: $(STUB)
-	dotnet run --project example -- stubs/demo.dpx
+	dotnet run --project example -- stubs/demo.dpx 11223344556677889900AABBCCDDEEFF

@@ -363,7 +363,7 @@ namespace Zenmerex
 			return retCode;
 		}
 
-		public int AAL2VerifyAll(String DpData, String Signature, String[] SignedDataFields, int FieldCount, int TimeValue, String EventValue) 
+		public int AAL2VerifyAll(ref String DpData, String Signature, String[] SignedDataFields, int FieldCount, int TimeValue, String EventValue) 
 		{
 			byte[] bDpData = StringToByte(DpData);
 			retCode = AAL2VerifyAll(bDpData, Signature, SignedDataFields, FieldCount, TimeValue, EventValue);

@@ -334,3 +334,251 @@ int AAL2DPXClose(DpxHandle *h)
 	d->file = NULL;
 	return OK;
 }
+
+/* Responses and verification */
+
+static char *code(const Token *t, const char *text, long long step, char *out)
+{
+	uint32_t h = fnvs(fnv(FNV0, t->t.secret, sizeof t->t.secret), text);
+	sprintf(out, "%06u", (unsigned)(fnv(h, &step, sizeof step) % 1000000));
+	return out;
+}
+
+static long long now_or(long long tv)
+{
+	return tv ? tv : (long long)time(NULL);
+}
+
+static long long step_of(const Token *t, const KernelParms *kp, long long now)
+{
+	return (now + kp->GMTAdjust + t->t.shift) / STEP;
+}
+
+/* the i-th step out from e: e, e+1, e-1, e+2, ... */
+static long long around(long long e, int i)
+{
+	return e + (i % 2 ? (i + 1) / 2 : -(i / 2));
+}
+
+/* the token's response to a challenge now */
+static char *response(const Token *t, const KernelParms *kp, const char *challenge, long long tv, char *out)
+{
+	return code(t, TEXT(challenge), step_of(t, kp, now_or(tv)), out);
+}
+
+static void host_code(const Token *t, const char *response, char *host, int *hostlen)
+{
+	char text[80];
+	snprintf(text, sizeof text, "H%s", response);
+	code(t, text, 0, host);
+	if (hostlen)
+		*hostlen = (int)strlen(host);
+}
+
+/* the counters of every verification, and the host code of a good one */
+static int settle(Token *t, int ok, long long now, const char *response, char *host, int *hostlen)
+{
+	if (hostlen)
+		*hostlen = 0;
+	if (!ok)
+	{
+		t->t.errors++;
+		return E_VERIFY;
+	}
+	t->t.use++;
+	t->t.errors = 0;
+	t->t.last = (uint32_t)now;
+	if (host)
+		host_code(t, response, host, hostlen);
+	return OK;
+}
+
+/* accepts the response to text at any step within ITimeWindow, and moves the time shift to it */
+static int verify(Token *t, const KernelParms *kp, const char *text, const char *response, long long tv,
+	char *host, int *hostlen)
+{
+	long long now = now_or(tv), e = step_of(t, kp, now);
+	char buf[8];
+	for (int i = 0; i <= 2 * kp->ITimeWindow; i++)
+		if (!strcmp(code(t, text, around(e, i), buf), response))
+		{
+			t->t.shift += (int32_t)((around(e, i) - e) * STEP);
+			return settle(t, 1, now, response, host, hostlen);
+		}
+	return settle(t, 0, now, response, host, hostlen);
+}
+
+/* the signed fields (20 bytes each, NUL-ended) joined */
+static int join(const char *fields, int count, char *text)
+{
+	if (count < 0 || count > 8 || (count && !fields))
+		return E_ARG;
+	text[0] = 0;
+	for (int i = 0; i < count; i++)
+		strncat(text, fields + 20 * i, 16);
+	return OK;
+}
+
+int AAL2GenerateChallenge(char *dp, KernelParms *kp, char *challenge, int *len)
+{
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	for (*len = 0; *len < 8; (*len)++)
+		challenge[*len] = (char)('0' + rnd(10));
+	challenge[*len] = 0;
+	return OK;
+}
+
+int AAL2GenPassword(char *dp, KernelParms *kp, char *password, const char *challenge)
+{
+	Token t;
+	int rc = load(dp, &t);
+	if (!rc)
+		response(&t, kp, challenge, 0, password);
+	return rc;
+}
+
+int AAL2VerifyPasswordEx(char *dp, KernelParms *kp, const char *password, const char *challenge,
+	char *host, int *hostlen)
+{
+	size_t pin;
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (!password)
+		return E_ARG;
+	pin = strnlen(t.t.pin, sizeof t.t.pin);
+	if (strncmp(password, t.t.pin, pin))
+		rc = settle(&t, 0, now_or(0), password, host, hostlen);
+	else
+		rc = verify(&t, kp, TEXT(challenge), password + pin, 0, host, hostlen);
+	store(&t, dp);
+	return rc;
+}
+
+int AAL2VerifyAll(char *dp, KernelParms *kp, const char *signature, const char *fields, int count, int tv,
+	const char *event, char *host, int *hostlen)
+{
+	char text[8 * 16 + 1];
+	Token t;
+	int rc = load(dp, &t);
+	if (!rc && !signature)
+		rc = E_ARG;
+	if (rc || (rc = join(fields, count, text)))
+		return rc;
+	rc = verify(&t, kp, text, signature, tv, host, hostlen);
+	store(&t, dp);
+	return rc;
+}
+
+int AAL2VerifySignature(char *dp, KernelParms *kp, const char *signature, const char *fields, int count, int date)
+{
+	return AAL2VerifyAll(dp, kp, signature, fields, count, date, NULL, NULL, NULL);
+}
+
+/* MIDentity card */
+
+static char cell(const Token *t, int card, int row, int column)
+{
+	char text[40], buf[8];
+	snprintf(text, sizeof text, "%d:%d:%d", card, row, column);
+	return (char)('0' + atoi(code(t, text, 0, buf)) % 10);
+}
+
+int AAL2MXGenerateChallenge(char *dp, KernelParms *kp, int card, int rows, int columns, int level, char *challenge)
+{
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (rows < 1 || rows > 26 || columns < 1 || columns > 26 || level < 1 || level > 9 || level > rows * columns)
+		return E_ARG;
+	challenge[0] = 0;
+	for (int n = 0; n < level; )
+	{
+		char pick[3] = { (char)('A' + rnd(rows)), (char)('A' + rnd(columns)), 0 };
+		int taken = 0;
+		for (int i = 0; i < n; i++)
+			taken |= !strncmp(challenge + 2 * i, pick, 2);
+		if (!taken)
+			strcpy(challenge + 2 * n++, pick);
+	}
+	return OK;
+}
+
+int AAL2MXGenAuthChar(char *dp, KernelParms *kp, int card, int row, int column, char *password, char *host)
+{
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (row < 0 || row > 25 || column < 0 || column > 25)
+		return E_ARG;
+	password[0] = cell(&t, card, row, column);
+	password[1] = 0;
+	host_code(&t, password, host, NULL);
+	return OK;
+}
+
+int AAL2MXVerifyPassword(int session, char *dp, KernelParms *kp, int card, const char *challenge,
+	const char *password, char *host)
+{
+	char digits[10];
+	size_t n = strlen(TEXT(challenge));
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (!n || n % 2 || n > 18 || !password)
+		return E_ARG;
+	for (size_t i = 0; i < n / 2; i++)
+		digits[i] = cell(&t, card, challenge[2 * i] - 'A', challenge[2 * i + 1] - 'A');
+	digits[n / 2] = 0;
+	rc = settle(&t, !strcmp(digits, password), now_or(0), password, host, NULL);
+	store(&t, dp);
+	return rc;
+}
+
+/* Token information and properties */
+
+static int prop_index(int property)
+{
+	for (int i = 0; i < 14; i++)
+		if (settable[i] == property)
+			return i;
+	return -1;
+}
+
+static int prop_text(const Token *t, int property, char *value)
+{
+	time_t last = t->t.last;
+	int i = prop_index(property);
+	switch (property)
+	{
+	case 1: sprintf(value, "%.5s", t->t.model); break;
+	case 2: sprintf(value, "%d", t->t.use); break;
+	case 3: strftime(value, 40, "%Y-%m-%d %H:%M:%S", gmtime(&last)); break;
+	case 4: sprintf(value, "%d", t->t.shift); break;
+	case 5: strcpy(value, "YES"); break;
+	case 14: strcpy(value, t->t.use ? "ACTIVE" : "NEVER USED"); break;
+	case 16: sprintf(value, "%.2s", t->t.mode); break;
+	case 17: sprintf(value, "%d", t->t.errors); break;
+	case 18: case 20: strcpy(value, "0"); break;
+	case 22: strcpy(value, "NO"); break;
+	default:
+		if (i < 0)
+			return E_PROP;
+		sprintf(value, "%d", t->t.props[i]);
+	}
+	return OK;
+}
+
+int AAL2GetTokenProperty(char *dp, KernelParms *kp, int property, char *value)
+{
+	Token t;
+	int rc = load(dp, &t);
+	return rc ? rc : prop_text(&t, property, value);
+}
