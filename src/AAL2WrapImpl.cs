@@ -897,7 +897,7 @@ namespace Zenmerex
 			return SyncResult;
 		}
 
-		public int AAL2SyncTokenAndHost(string DpData, string Response1In, string aChallenge1In, string aResponse2In, string aChallenge2In)
+		public int AAL2SyncTokenAndHost(ref string DpData, string Response1In, string aChallenge1In, string aResponse2In, string aChallenge2In)
 		{
 			int SyncResult=0;
 			byte[] bDpData = StringToByte(DpData);
@@ -925,7 +925,7 @@ namespace Zenmerex
 			dpData = StringToByte(dpdata1);
 			try
 			{
-				SyncResult= AAL2SyncTokenBlobEx(dpData, 2, ref KParams);
+				SyncResult= AAL2SyncTokenBlobEx(dpData, appl_count, ref KParams);
 			}
 			catch(Exception e)
 			{

@@ -582,3 +582,131 @@ int AAL2GetTokenProperty(char *dp, KernelParms *kp, int property, char *value)
 	int rc = load(dp, &t);
 	return rc ? rc : prop_text(&t, property, value);
 }
+
+/* Unlock, reset, static passwords and synchronisation */
+
+/* a text of 1 to max digits */
+static int digits(const char *s, size_t max)
+{
+	size_t n = strlen(TEXT(s));
+	return n && n <= max && strspn(s, "0123456789") == n;
+}
+
+int AAL2Unlock(char *dp, KernelParms *kp, const char *random, char *unlock)
+{
+	char text[80];
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (!digits(random, 64))
+		return E_ARG;
+	snprintf(text, sizeof text, "U%s", random);
+	code(&t, text, 0, unlock);
+	return OK;
+}
+
+int AAL2ResetTokenInfo(char *dp, KernelParms *kp)
+{
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	t.t.errors = 0;
+	t.t.shift = 0;
+	store(&t, dp);
+	return OK;
+}
+
+static int set_pin(char *dp, Token *t, const char *pin)
+{
+	memset(t->t.pin, 0, sizeof t->t.pin);
+	memcpy(t->t.pin, pin, strlen(pin));
+	store(t, dp);
+	return OK;
+}
+
+int AAL2ChangeStaticPassword(char *dp, KernelParms *kp, const char *pin1, const char *pin2)
+{
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (!digits(pin1, sizeof t.t.pin) || !pin2 || strcmp(pin1, pin2))
+		return E_VALUE;
+	return set_pin(dp, &t, pin1);
+}
+
+/* the new static password is the CESPR's digits less those of the response to the challenge */
+int AAL2ChangeEncryptedStaticPassword(char *dp, KernelParms *kp, const char *challenge, const char *cespr)
+{
+	char resp[8], pin[9];
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (!digits(cespr, sizeof t.t.pin))
+		return E_VALUE;
+	response(&t, kp, challenge, 0, resp);
+	for (size_t i = 0; i <= strlen(cespr); i++)
+		pin[i] = cespr[i] ? (char)('0' + (cespr[i] - resp[i % 6] + 10) % 10) : 0;
+	return set_pin(dp, &t, pin);
+}
+
+int AAL2ResetStaticPassword(char *dp, KernelParms *kp)
+{
+	Token t;
+	int rc = load(dp, &t);
+	return rc ? rc : set_pin(dp, &t, "");
+}
+
+int AAL2SyncTokenAndHost(char *dp, KernelParms *kp, const char *r1, const char *c1, const char *r2, const char *c2)
+{
+	char buf[8];
+	Token t;
+	long long e, s;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (!r1 || !r2)
+		return E_ARG;
+	e = step_of(&t, kp, now_or(0));
+	for (int i = 0; i <= 2 * (kp->SyncWindow * 3600 / STEP); i++)
+	{
+		s = around(e, i);
+		if (strcmp(code(&t, TEXT(c1), s, buf), r1))
+			continue;
+		if (strcmp(code(&t, TEXT(c2), s, buf), r2) && strcmp(code(&t, TEXT(c2), ++s, buf), r2))
+			continue;
+		t.t.shift += (int32_t)((s - e) * STEP);
+		store(&t, dp);
+		return OK;
+	}
+	return E_SYNC;
+}
+
+/* count blobs of one token end to end: each takes the time shift and last use of the one used last */
+int AAL2SyncTokenBlobEx(char *dp, int count, KernelParms *kp)
+{
+	Token t, latest;
+	int rc;
+	if (!dp || count < 1)
+		return E_ARG;
+	for (int i = 0; i < count; i++)
+	{
+		if ((rc = load(dp + BLOB_LEN * i, &t)))
+			return rc;
+		if (i && memcmp(t.t.serial, latest.t.serial, sizeof t.t.serial))
+			return E_TOKEN;
+		if (!i || t.t.last > latest.t.last)
+			latest = t;
+	}
+	for (int i = 0; i < count; i++)
+	{
+		load(dp + BLOB_LEN * i, &t);
+		t.t.shift = latest.t.shift;
+		t.t.last = latest.t.last;
+		store(&t, dp + BLOB_LEN * i);
+	}
+	return OK;
+}
