@@ -710,3 +710,50 @@ int AAL2SyncTokenBlobEx(char *dp, int count, KernelParms *kp)
 	}
 	return OK;
 }
+
+/* a text field of the 82-byte token info, NUL-ended within its width */
+static void info_field(char *info, int offset, int width, const char *text)
+{
+	snprintf(info + offset, width, "%s", text);
+}
+
+int AAL2GetTokenInfo(char *dp, KernelParms *kp, char *info)
+{
+	static const int props[5][3] = { { 1, 0, 6 }, { 2, 6, 7 }, { 3, 13, 25 }, { 4, 38, 7 }, { 17, 45, 4 } };
+	char value[40], mode[3];
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	memset(info, 0, 82);
+	for (int i = 0; i < 5; i++)
+	{
+		prop_text(&t, props[i][0], value);
+		info_field(info, props[i][1], props[i][2], value);
+	}
+	sprintf(mode, "%.2s", t.t.mode);
+	info_field(info, 49, 9, mode);
+	info_field(info, 58, 4, "NO");
+	info_field(info, 62, 2, "8");
+	info_field(info, 64, 3, "6");
+	info_field(info, 67, 4, "DEC");
+	info_field(info, 71, 4, "NO");
+	sprintf(value, "%d", STEP);
+	info_field(info, 75, 7, value);
+	return OK;
+}
+
+int AAL2SetTokenProperty(char *dp, KernelParms *kp, int property, int value)
+{
+	Token t;
+	int i = prop_index(property), rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (i < 0)
+		return E_PROP;
+	if (property == 21 ? value != 1 && value != 2 : value < 0 || value > INT16_MAX)
+		return E_VALUE;
+	t.t.props[i] = (int16_t)value;
+	store(&t, dp);
+	return OK;
+}
