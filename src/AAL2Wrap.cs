@@ -140,7 +140,7 @@ namespace Zenmerex
 		//AAL2QAGenQABlob
 		//Build the QA Blob. For the activation purpose, the QA Blob must be encrypted by token.
 		[DllImport("aal2sdk.dll", EntryPoint="AAL2QAGenQABlob")]
-		private static extern int AAL2QAGenQABlob(int QANb, byte[] aQAList, byte[] aUserID, byte[] aQABlob, int QABlobSize);
+		private static extern int AAL2QAGenQABlob(int QANb, byte[] aQAList, byte[] aUserID, byte[] aQABlob, ref int QABlobSize);
 	
 		//AAL2QADecryptQABlob
 		//Decrypt a QA Blob.

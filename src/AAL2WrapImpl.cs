@@ -555,7 +555,7 @@ namespace Zenmerex
 			byte[] UserID = StringToByte(aUserID);
 			byte[] tmpBlob = new byte[83];
 			isDpxError = false;
-			retCode = AAL2QAGenQABlob(QANb, QAList, UserID, tmpBlob,  this.QABlobSize);
+			retCode = AAL2QAGenQABlob(QANb, QAList, UserID, tmpBlob,  ref this.QABlobSize);
 			if(retCode == 0) 
 			{
 				this.QABlob = ByteToString(tmpBlob);

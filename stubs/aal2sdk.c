@@ -757,3 +757,106 @@ int AAL2SetTokenProperty(char *dp, KernelParms *kp, int property, int value)
 	store(&t, dp);
 	return OK;
 }
+
+/* Activation codes and Q&A activation */
+
+int AAL2GenActivationCodeEx(char *dp, KernelParms *kp, const char *vector, const char *shared, const char *alea,
+	int format, char *suffix, char *activation)
+{
+	unsigned char mask[16];
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (!vector || !shared || !alea)
+		return E_ARG;
+	if (format != 0 && format != 1)
+		return E_FORMAT;
+	digest(mask, sizeof mask, shared, alea, vector);
+	for (int i = 0; i < 16; i++)
+	{
+		mask[i] ^= t.t.secret[i];
+		if (!format)
+			sprintf(activation + 3 * i, "%03d", mask[i]);
+	}
+	if (format)
+		hex(mask, sizeof mask, activation);
+	sprintf(suffix, "%.7s", t.t.serial + 3);
+	return OK;
+}
+
+/* 8 hex digits for each of the n answers separated by ';' */
+int AAL2QAGenQABlob(int n, const char *answers, const char *user, char *blob, int *size)
+{
+	const char *a = answers;
+	int count = 1;
+	if (!answers || !user)
+		return E_ARG;
+	for (const char *p = answers; *p; p++)
+		count += *p == ';';
+	if (n < 1 || n > 9 || n != count)
+		return E_COUNT;
+	for (int i = 0; i < n; i++)
+	{
+		size_t len = strcspn(a, ";");
+		sprintf(blob + 8 * i, "%08X", fnv(fnvs(FNV0, user), a, len));
+		a += len + 1;
+	}
+	*size = 8 * n;
+	return OK;
+}
+
+int AAL2QAGenQAHashData(const char *blob, int level, char *index, char *hash)
+{
+	char parts[73] = "";
+	unsigned char b[8];
+	int n = (int)strlen(TEXT(blob)) / 8;
+	if (!n || n > 9 || strlen(blob) % 8 || level < 1 || level > n)
+		return E_ARG;
+	index[0] = 0;
+	for (int k = 0; k < level; )
+	{
+		char pick = (char)('1' + rnd(n));
+		if (!strchr(index, pick))
+		{
+			index[k++] = pick;
+			index[k] = 0;
+			strncat(parts, blob + 8 * (pick - '1'), 8);
+		}
+	}
+	digest(b, sizeof b, parts, "", "");
+	hex(b, sizeof b, hash);
+	return OK;
+}
+
+int AAL2GenQAKey(const char *index, const char *hash, const char *user, char *key)
+{
+	unsigned char b[16];
+	if (!index || !hash || !user)
+		return E_ARG;
+	digest(b, sizeof b, index, hash, user);
+	hex(b, sizeof b, key);
+	return OK;
+}
+
+/* each hex digit less the matching digit of the token's response to the challenge */
+int AAL2QADecryptQABlob(char *dp, KernelParms *kp, const char *challenge, const char *encrypted, char *blob, int size)
+{
+	char resp[8];
+	Token t;
+	int rc = load(dp, &t);
+	if (rc)
+		return rc;
+	if (!encrypted || (int)strlen(encrypted) != size || size > 72)
+		return E_LENGTH;
+	response(&t, kp, challenge, 0, resp);
+	for (int i = 0; i < size; i++)
+	{
+		int v = hexval(encrypted[i]);
+		if (v < 0)
+			return E_ARG;
+		blob[i] = "0123456789ABCDEF"[(v - (resp[i % 6] - '0') + 16) % 16];
+	}
+	blob[size] = 0;
+	return OK;
+}
