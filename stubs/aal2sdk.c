@@ -208,7 +208,7 @@ int AAL2DPXInitEx(DpxHandle *h, const char *file, const char *key, const char *o
 		if (sscanf(line, "DPX %63s", word) == 1)
 			keyok = key && !strcmp(word, key);
 		else if (!strncmp(line, "VECTOR ", 7))
-			snprintf(d->vector, sizeof d->vector, "%s", line + 7);
+			snprintf(d->vector, sizeof d->vector, "%.112s", line + 7);
 		else if (d->appls < APPLS && sscanf(line, "APPL %12s %2s", d->name[d->appls], d->mode[d->appls]) == 2)
 			d->appls++;
 		else if (!strncmp(line, "TOKEN ", 6))
@@ -263,8 +263,8 @@ static void put_token(struct Dpx *d, int a, const char *serial, const char *mode
 	Token t;
 	memset(&t, 0, sizeof t);
 	memcpy(t.t.serial, serial, 10);
-	strncpy(t.t.appl, d->name[a], sizeof t.t.appl);
-	strncpy(t.t.model, model, sizeof t.t.model);
+	memcpy(t.t.appl, d->name[a], strlen(d->name[a]));
+	memcpy(t.t.model, model, strlen(model));
 	memcpy(t.t.mode, d->mode[a], 2);
 	digest(t.t.secret, sizeof t.t.secret, secret, d->name[a], "");
 	memcpy(t.t.props, defaults, sizeof defaults);
@@ -714,7 +714,7 @@ int AAL2SyncTokenBlobEx(char *dp, int count, KernelParms *kp)
 /* a text field of the 82-byte token info, NUL-ended within its width */
 static void info_field(char *info, int offset, int width, const char *text)
 {
-	snprintf(info + offset, width, "%s", text);
+	snprintf(info + offset, width, "%.*s", width - 1, text);
 }
 
 int AAL2GetTokenInfo(char *dp, KernelParms *kp, char *info)
