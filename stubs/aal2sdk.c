@@ -719,20 +719,18 @@ static void info_field(char *info, int offset, int width, const char *text)
 
 int AAL2GetTokenInfo(char *dp, KernelParms *kp, char *info)
 {
-	static const int props[5][3] = { { 1, 0, 6 }, { 2, 6, 7 }, { 3, 13, 25 }, { 4, 38, 7 }, { 17, 45, 4 } };
-	char value[40], mode[3];
+	static const int props[6][3] = { { 1, 0, 6 }, { 2, 6, 7 }, { 3, 13, 25 }, { 4, 38, 7 }, { 17, 45, 4 }, { 16, 49, 9 } };
+	char value[40];
 	Token t;
 	int rc = load(dp, &t);
 	if (rc)
 		return rc;
 	memset(info, 0, 82);
-	for (int i = 0; i < 5; i++)
+	for (int i = 0; i < 6; i++)
 	{
 		prop_text(&t, props[i][0], value);
 		info_field(info, props[i][1], props[i][2], value);
 	}
-	sprintf(mode, "%.2s", t.t.mode);
-	info_field(info, 49, 9, mode);
 	info_field(info, 58, 4, "NO");
 	info_field(info, 62, 2, "8");
 	info_field(info, 64, 3, "6");
