@@ -930,6 +930,7 @@ namespace Zenmerex
 			catch(Exception e)
 			{
 				string str = e.Message ;
+				throw;
 			}
 
 
