@@ -621,19 +621,19 @@ namespace Zenmerex
 		public string[] AAL2DPXInit(string FileName, string InitKey, ref int AppCount, ref int DigipassCount) 
 		{
 			byte[] Filename, Key;
-			byte[] length = new byte[256];
+			byte[] ApplNames = new byte[256];
 			string[] list = null;
 			
 			isDpxError= true;
 			 Filename= StringToByte(FileName);
 			 Key = StringToByte(InitKey);
-			retCode= AAL2DPXInit(ref DpxHandle, Filename, Key, ref AppCount, length, ref DigipassCount);
+			retCode= AAL2DPXInit(ref DpxHandle, Filename, Key, ref AppCount, ApplNames, ref DigipassCount);
 			
 			
 						
 			if ( retCode == 0 ) 
 			{
-				String strn = ByteToString(length);
+				String strn = ByteToString(ApplNames);
 				list= new String[AppCount];
 				for (int i=0; i<AppCount; i++)
 				{
@@ -649,7 +649,7 @@ namespace Zenmerex
 		public String[] AAL2DPXInit(string FileName, string InitKey, string OperKey, String AdminKey, ref int AppCount, ref int DigipassCount) 
 		{
 			byte[] Filename, Key, OKey, AKey;
-			byte[] length = new byte[256];
+			byte[] ApplNames = new byte[256];
 			String[] list = null;
 			
 			isDpxError= true;
@@ -658,11 +658,11 @@ namespace Zenmerex
 			 OKey = StringToByte(OperKey);
 			 AKey = StringToByte(AdminKey);
 
-			retCode= AAL2DPXInitEx(ref DpxHandle, Filename, Key, OKey, AKey, ref AppCount, length, ref DigipassCount);
+			retCode= AAL2DPXInitEx(ref DpxHandle, Filename, Key, OKey, AKey, ref AppCount, ApplNames, ref DigipassCount);
 		
 			if ( retCode == 0 ) 
 			{
-				String strn = ByteToString(length);
+				String strn = ByteToString(ApplNames);
 				list= new String[AppCount];
 				for (int i=0; i<AppCount; i++)
 				{
@@ -702,20 +702,20 @@ namespace Zenmerex
 			byte[] SN= new byte[23];
 			byte[] Type=new byte[6];
 			byte[] Mode= new byte[3];
-			byte[] BlobSize= new byte[249];
+			byte[] Blob= new byte[249];
 
 			isDpxError= true;
 			
 			byte[] appname = StringToByte(AppliName);
 
-			retCode= AAL2DPXGetToken(ref DpxHandle, ref KParams,appname, SN, Type, Mode, BlobSize);
+			retCode= AAL2DPXGetToken(ref DpxHandle, ref KParams,appname, SN, Type, Mode, Blob);
 
 			TDigipass DP= new TDigipass();
 			DP.SerialNumber= ByteToString(SN);
 			DP.Mode= ByteToString(Mode);
 			DP.Type= ByteToString(Type);
-			DP.DpData= ByteToString(BlobSize);
-			DP.bDpData= BlobSize;
+			DP.DpData= ByteToString(Blob);
+			DP.bDpData= Blob;
 			return DP;
 		}
 
@@ -727,7 +727,7 @@ namespace Zenmerex
 			byte[] Type= new byte[AppType_Length];
 			byte[] SN= new byte[AppSN_Length];
 			byte[] Mode = new byte[AppMode_Length];
-			byte[] BlobSize= new byte[BlobSize_Length];
+			byte[] Blob= new byte[BlobSize_Length];
 
 			byte[,] SerialNo= new byte[AppCount,AppSN_Length];
 			byte[,] Authmode= new byte[AppCount,AppMode_Length];
@@ -751,14 +751,14 @@ namespace Zenmerex
 
 				for ( int j=0;j<BlobSize_Length; j++)
 				{
-					BlobSize[j] = dpData[i,j];
+					Blob[j] = dpData[i,j];
 				}
 
 				list[i].SerialNumber= ByteToString(SN);
 				list[i].Mode= ByteToString(Mode);
 				list[i].Type= ByteToString(Type);
-				list[i].DpData= ByteToString(BlobSize);
-				list[i].bDpData = (byte[])BlobSize.Clone();
+				list[i].DpData= ByteToString(Blob);
+				list[i].bDpData = (byte[])Blob.Clone();
 			}
 			return list;
 		}
