@@ -699,8 +699,8 @@ namespace Zenmerex
 		//Library call to retrieve a single token instance, as the predecessed AAL2DPXGetTokenBlobs2 has in mind multi-token transfers.
 		public TDigipass AAL2DPXGetToken(string AppliName)
 		{
-			byte[] SN= new byte[23];
-			byte[] Type=new byte[6];
+			byte[] SN= new byte[AppSN_Length];
+			byte[] Type=new byte[AppType_Length];
 			byte[] Mode= new byte[3];
 			byte[] Blob= new byte[249];
 
@@ -913,7 +913,7 @@ namespace Zenmerex
 		{
 			int SyncResult=0;
 			string dpdata1="";
-			byte[] temp = new byte[248];
+			byte[] temp = new byte[BlobSize_Length];
 			byte[] dpData = new byte[1984];
 
 			isDpxError = false;
@@ -938,8 +938,8 @@ namespace Zenmerex
 			{
 				for (int i=0;i<appl_count;i++)
 				{
-					for (int j=0;j<248;j++)
-						temp[j] = dpData[j+i*248];
+					for (int j=0;j<BlobSize_Length;j++)
+						temp[j] = dpData[j+i*BlobSize_Length];
 				
 					DpData[i] = ByteToString(temp);
 				}
