@@ -297,10 +297,6 @@ namespace Zenmerex
 			if ( retCode == 0 ) 
 			{
 				password = ByteToString(temp);
-			}
-			if ( retCode == 0 ) 
-			{
-				password = ByteToString(temp);
 				HostCode = ByteToString(hostcode);
 			}
 			else
@@ -914,7 +910,6 @@ namespace Zenmerex
 			int SyncResult=0;
 			string dpdata1="";
 			byte[] temp = new byte[BlobSize_Length];
-			byte[] dpData = new byte[1984];
 
 			isDpxError = false;
 			for(int i=0; i< appl_count;i++)
@@ -922,16 +917,8 @@ namespace Zenmerex
 				dpdata1= dpdata1 + DpData[i];
 			}
 
-			dpData = StringToByte(dpdata1);
-			try
-			{
-				SyncResult= AAL2SyncTokenBlobEx(dpData, appl_count, ref KParams);
-			}
-			catch(Exception e)
-			{
-				string str = e.Message ;
-				throw;
-			}
+			byte[] dpData = StringToByte(dpdata1);
+			SyncResult= AAL2SyncTokenBlobEx(dpData, appl_count, ref KParams);
 
 
 			if (SyncResult == 0)
