@@ -136,7 +136,7 @@ namespace Zenmerex
 			return bytearray;
 		}
 
-		private static byte[] StringToByte1(string str) 
+		private static byte[] StringToByteUnterminated(string str) 
 		{
 			if ( str == null ) 
 			{
